@@ -55,11 +55,9 @@ namespace BelreTo.FlowEditor.Models
         public OutputField(string name, Type type)
         {
             Name = name;
-            Type = type;
         }
 
         public string Name { get; }
-        public Type Type { get; }
     }
 }
 
