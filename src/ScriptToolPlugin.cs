@@ -28,7 +28,7 @@ namespace Plugins.Script
     {
         /// <summary>
         /// Compiled user plugin instance, reused while the model's Code equals _scriptCode; null
-        /// when the last compile failed.
+        /// when the last compile or the user's InitPlugin failed.
         /// </summary>
         [NonSerialized] private BasePlugin<ScriptToolModel> _script;
         [NonSerialized] private string _scriptCode;
@@ -51,9 +51,10 @@ namespace Plugins.Script
             if (s != null)
             {
                 _script = s;
-                // The user's InitPlugin runs once per compiled instance; any exception it throws
-                // is swallowed and the instance is still kept.
-                try { s.InitPlugin(); } catch { }
+                // The user's InitPlugin runs once per compiled instance; if it throws or returns
+                // false the instance is dropped and the reason reported, so the next run tries again.
+                try { if (!s.InitPlugin()) throw new InvalidOperationException("InitPlugin 返回 false"); }
+                catch (Exception ex) { _script = null; _scriptErrors.Add("脚本初始化失败：" + ex.Message); }
             }
             else _script = null;
             return _script;

@@ -32,6 +32,8 @@ namespace Plugins.Script.Core
         /// <summary>已登记进引擎的引用 DLL 路径。</summary>
         private static readonly HashSet<string> _addedRefPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly object _engineGate = new object();
+        /// <summary>引用变更代数：每次因新增 reference 清缓存时加一，编译期间有变更的结果不入缓存。</summary>
+        private static int _refGeneration;
 
         /// <summary>若该代码已编译成功缓存，返回入口类型；否则 false。</summary>
         public static bool TryGetEntry(string code, out Type entry)
@@ -91,6 +93,7 @@ namespace Plugins.Script.Core
             CodeCompileResult r;
             Assembly asm;
             Type entry;
+            int generation;
             // One engine is shared by all callers, so every use of it, including reference
             // registration, happens under this lock.
             lock (_engineGate)   // 串行使用同一个引擎
@@ -98,7 +101,8 @@ namespace Plugins.Script.Core
                 var engine = GetEngine();   // 只建一个引擎（编译贵），后续复用
                 // A newly found reference DLL can make previously failing code compile, or change
                 // what compiled code binds to, so both caches are dropped.
-                if (SyncUserReferences(engine)) { _typeCache.Clear(); _errorCache.Clear(); }   // 发现新增 reference → 旧结果作废
+                if (SyncUserReferences(engine)) { _typeCache.Clear(); _errorCache.Clear(); _refGeneration++; }   // 发现新增 reference → 旧结果作废
+                generation = _refGeneration;
                 r = engine.CompileCode(code, "");
             }
             // A null result, a failed compile and missing bytes all count as failure; missing
@@ -107,8 +111,9 @@ namespace Plugins.Script.Core
             {
                 errors = r?.Errors != null ? new List<string>(r.Errors) : new List<string> { "编译失败（无详情）" };
                 // Failures are cached per code string, so the same broken script is not compiled
-                // again until it changes or references change.
-                _errorCache[code] = errors;
+                // again until it changes or references change; a result compiled before another
+                // caller found new references (and dropped the caches) is not stored.
+                lock (_engineGate) { if (generation == _refGeneration) _errorCache[code] = errors; }
                 return null;
             }
             if (r.Warnings != null) warnings = new List<string>(r.Warnings);
@@ -116,11 +121,11 @@ namespace Plugins.Script.Core
             // Each successful compile loads a new in-memory assembly into the current AppDomain.
             asm = Assembly.Load(r.AssemblyBytes);
             entry = FindEntryType(asm);
-            if (entry == null) { errors = new List<string> { "编译成功但未找到入口类：请保留 public class MyScript : BasePlugin<ScriptToolModel> { public override NodeRunStatus PluginRun(...) {...} }" }; _errorCache[code] = errors; return null; }
+            if (entry == null) { errors = new List<string> { "编译成功但未找到入口类：请保留 public class MyScript : BasePlugin<ScriptToolModel> { public override NodeRunStatus PluginRun(...) {...} }" }; lock (_engineGate) { if (generation == _refGeneration) _errorCache[code] = errors; } return null; }
 
             // Only reached after an entry type was found, so a cache hit in TryCreateCached always
             // has a type to instantiate.
-            _typeCache[code] = entry;   // 类型缓存仅存成功结果
+            lock (_engineGate) { if (generation == _refGeneration) _typeCache[code] = entry; }   // 类型缓存仅存成功结果
             return entry;
         }
 

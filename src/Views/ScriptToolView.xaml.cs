@@ -124,7 +124,6 @@ namespace Plugins.Script.Views
             // work onto the dispatcher.
             Editor.CompileRequested += (s, e) => Dispatcher.BeginInvoke((Action)CompileCode);
             Loaded += OnLoaded;
-            Unloaded += OnUnloaded;
         }
 
         private void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
@@ -156,15 +155,17 @@ namespace Plugins.Script.Views
             // 提前异步预热 Roslyn，减轻进入插件后补全的滞后
             try { _ = Editor.WarmupRoslynAsync(); } catch { }
 
+            // 编辑器在宿主窗口关闭时才释放：卸载（如切流程）后同一视图还会再次加载
+            var host = System.Windows.Window.GetWindow(this);
+            if (host != null) { host.Closed -= OnHostClosed; host.Closed += OnHostClosed; }
+
             _initialized = true;
             RefreshErrorCount();
             AppendOutput("就绪 · 顶部「引用」=程序集引用管理 · 编译(F5)/运行 · 入口=继承 BasePlugin<ScriptToolModel> 的类（默认 MyScript）");
         }
 
-        private void OnUnloaded(object sender, System.Windows.RoutedEventArgs e)
+        private void OnHostClosed(object sender, EventArgs e)
         {
-            // Disposes the editor when the view unloads; if the same view is loaded again,
-            // OnLoaded uses the disposed editor.
             try { Editor.Dispose(); } catch { }
         }
 
