@@ -91,8 +91,6 @@ namespace Plugins.Script.Core
             if (_errorCache.TryGetValue(code, out var cachedErr)) { errors = cachedErr; return null; }
 
             CodeCompileResult r;
-            Assembly asm;
-            Type entry;
             int generation;
             // One engine is shared by all callers, so every use of it, including reference
             // registration, happens under this lock.
@@ -119,8 +117,8 @@ namespace Plugins.Script.Core
             if (r.Warnings != null) warnings = new List<string>(r.Warnings);
 
             // Each successful compile loads a new in-memory assembly into the current AppDomain.
-            asm = Assembly.Load(r.AssemblyBytes);
-            entry = FindEntryType(asm);
+            var asm = Assembly.Load(r.AssemblyBytes);
+            var entry = FindEntryType(asm);
             if (entry == null) { errors = new List<string> { "编译成功但未找到入口类：请保留 public class MyScript : BasePlugin<ScriptToolModel> { public override NodeRunStatus PluginRun(...) {...} }" }; lock (_engineGate) { if (generation == _refGeneration) _errorCache[code] = errors; } return null; }
 
             // Only reached after an entry type was found, so a cache hit in TryCreateCached always
@@ -162,7 +160,7 @@ namespace Plugins.Script.Core
             Type chosen = null;
             foreach (var t in types)
             {
-                if (t == null || !t.IsAbstract == false) continue;   // 跳过抽象
+                if (t == null || t.IsAbstract) continue;   // 跳过抽象
                 if (t == baseType) continue;
                 if (!baseType.IsAssignableFrom(t)) continue;
                 // A class named MyScript wins over any other candidate, whatever the declaration
