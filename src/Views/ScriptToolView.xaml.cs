@@ -176,7 +176,7 @@ namespace Plugins.Script.Views
             try { Editor.AddReference(typeof(ScriptToolModel).Assembly); } catch { }
 
             // 2) 当前 AppDomain 里已加载的、名称以 BelreTo 开头且有磁盘文件的程序集（按路径去重）
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Only BelreTo assemblies that are not dynamic and have an existing file on disk are
             // used, since references are added by file path.
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
@@ -346,7 +346,7 @@ namespace Plugins.Script.Views
             try
             {
                 // Looks the property up on BasePluginModel rather than on the runtime type of obj.
-                var pi = typeof(BelreTo.FlowEditor.Plugins.BasePluginModel).GetProperty(propName);
+                var pi = typeof(BasePluginModel).GetProperty(propName);
                 if (pi == null) return;
                 var setter = pi.GetSetMethod(true);
                 if (setter != null) setter.Invoke(obj, new[] { value });
@@ -407,14 +407,12 @@ namespace Plugins.Script.Views
         public void ShowTip(string message)
         {
             // The tip is dropped silently when the view is not hosted inside a PluginViewDialog.
-            if (HostDialog is PluginViewDialog dlg)
-                dlg.ShowTip(message);
+            HostDialog?.ShowTip(message);
         }
 
         public void ShowHoverHint(string message)
         {
-            if (HostDialog is PluginViewDialog dlg)
-                dlg.ShowHoverHint(message);
+            HostDialog?.ShowHoverHint(message);
         }
 
         // ---------- 输出 ----------
